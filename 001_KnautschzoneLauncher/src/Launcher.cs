@@ -429,6 +429,7 @@ public static class Game
 
 static class Native
 {
+    public const int SW_RESTORE = 9;
     [DllImport("user32.dll")] public static extern bool ShowWindow(IntPtr h, int cmd);
     [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr h);
     [DllImport("user32.dll")] public static extern bool FlashWindow(IntPtr h, bool invert);
