@@ -21,10 +21,12 @@ internal static class Log
         var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {kind}{text}";
         lock (Gate)
         {
+            if (FilePath is not null)
+            {
+                try { File.AppendAllText(FilePath, line + Environment.NewLine); }
+                catch { } // a locked file or a full disk must not stop the server
+            }
             Console.WriteLine(line);
-            if (FilePath is null) return;
-            try { File.AppendAllText(FilePath, line + Environment.NewLine); }
-            catch { } // a locked file or a full disk must not stop the server
         }
     }
 }
