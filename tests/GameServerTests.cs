@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Knautschzone.Server;
@@ -56,16 +57,20 @@ public class GameServerTests
         Assert.Equal("Server ist voll.", await second.Rejected("Moritz"));
     }
 
+    /// <summary>The proof as a client computes it from the Challenge.</summary>
+    private static string Proof(string password, byte[] nonce) =>
+        Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(password), nonce)).ToLowerInvariant();
+
     [Fact]
     public async Task Password_proof_joins_and_the_fifth_wrong_one_locks_the_address()
     {
         await using var server = new RunningServer(new ServerConfig { Password = "geheim" });
         using (var c = await GameClient.Connect(server.Port))
-            await c.Join("Max", Sec.PasswordProof("geheim", c.Nonce));
+            await c.Join("Max", Proof("geheim", c.Nonce));
         for (int i = 1; i <= 5; i++)
         {
             using var c = await GameClient.Connect(server.Port);
-            var reason = await c.Rejected("Max", Sec.PasswordProof("falsch", c.Nonce));
+            var reason = await c.Rejected("Max", Proof("falsch", c.Nonce));
             Assert.Equal(i < 5 ? "Falsches Passwort." : "Falsches Passwort. Zu viele Versuche - 10 Minuten gesperrt.", reason);
         }
         using var locked = await GameClient.Open(server.Port);
@@ -134,9 +139,9 @@ public class GameServerTests
             AssertDamage(await c.Expect(Msg.Damage), wa.Id);
         }
 
-        await a.Send(Msg.Reset, w => w.U8(1));
         await b.Expect(Msg.PlayerJoined);
         await b.Expect(Msg.PlayerLeft);
+        await a.Send(Msg.Reset, w => w.U8(1));
         var reset = await b.Expect(Msg.Reset);
         Assert.Equal((wa.Id, (byte)1), (reset.U16(), reset.U8()));
 

@@ -195,6 +195,7 @@ internal sealed class ServerProcess : IDisposable
     /// <summary>Starts the program; with terminal, inside a pseudo-terminal so that its console commands are read.</summary>
     public void Start(string args, bool terminal = false)
     {
+        lock (_out) _out.Clear();
         var dll = Path.Combine(Dir, "KnautschzoneServer.dll");
         var psi = terminal
             ? new ProcessStartInfo("script", ["-qfec", $"dotnet \"{dll}\" {args}", "/dev/null"])
