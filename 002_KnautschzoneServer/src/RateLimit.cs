@@ -10,6 +10,7 @@ internal sealed class TokenBucket
 {
     private readonly double _rate;
     private readonly double _burst;
+    private readonly object _gate = new();
     private double _tokens;
     private long _last = Stopwatch.GetTimestamp();
 
@@ -24,7 +25,7 @@ internal sealed class TokenBucket
 
     public bool Take(double amount)
     {
-        lock (this)
+        lock (_gate)
         {
             Refill();
             if (_tokens < amount) return false;
@@ -36,7 +37,7 @@ internal sealed class TokenBucket
     /// <summary>True once the bucket has refilled to its burst, so nothing is gained by keeping it.</summary>
     public bool IsFull
     {
-        get { lock (this) { Refill(); return _tokens >= _burst; } }
+        get { lock (_gate) { Refill(); return _tokens >= _burst; } }
     }
 
     private void Refill()
