@@ -271,6 +271,7 @@ public class GameServerTests
         Assert.Equal((ushort.MaxValue, "Hallo zusammen"), (chat.U16(), chat.Str(100)));
         server.Type($"kick {wa.Id} zu wild gefahren");
         Assert.Equal("zu wild gefahren", (await a.Expect(Msg.Kick)).Str(200));
+        await server.WaitFor("Max (#1) hat den Server verlassen");
 
         using (var b = await GameClient.Connect(cfg.Port))
         {
