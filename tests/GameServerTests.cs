@@ -41,11 +41,13 @@ public class GameServerTests
     }
 
     [Fact]
-    public async Task Refusals_wrong_version_message_before_hello_and_full_server()
+    public async Task Refusals_wrong_version_bad_hello_message_before_hello_and_full_server()
     {
         await using var server = new RunningServer(new ServerConfig { MaxPlayers = 1 });
         using (var c = await GameClient.Connect(server.Port))
             Assert.StartsWith("Falsche Spielversion", await c.Rejected("Max", version: 1));
+        using (var c = await GameClient.Connect(server.Port))
+            Assert.Equal("Ungültige Anmeldung.", await c.Rejected(new string('x', 300)));
         using (var c = await GameClient.Connect(server.Port))
         {
             await c.Send(Msg.Chat, w => w.Str("hallo"));
