@@ -228,6 +228,12 @@ public class GameServerTests
     [Fact]
     public async Task Public_server_heartbeat_gets_it_verified_and_listed_by_the_master()
     {
+        // A master that takes connections but never answers: the heartbeat times out after 10 s.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var timeoutPassed = Task.Delay(TimeSpan.FromSeconds(12));
+        await using var unanswered = new RunningServer(new ServerConfig { Public = true, MasterUrl = "http://" + silent.LocalEndpoint });
+
         using var master = await ServerProcess.Master();
         await using var server = new RunningServer(new ServerConfig { Public = true, MasterUrl = master.Url + "/", Name = "Testserver" });
         using var http = new HttpClient();
@@ -242,6 +248,10 @@ public class GameServerTests
             }
             Assert.True(DateTime.UtcNow < until, master.Output);
         }
+
+        await timeoutPassed;
+        using var c = await GameClient.Connect(unanswered.Port);
+        await c.Join("Max");
     }
 
     private static ServerProcess WithConfig(ServerConfig cfg)

@@ -122,5 +122,36 @@ public class MasterServerTests
             Assert.Equal(1234, head.Content.Headers.ContentLength);
         foreach (var bad in new[] { "/updates/.geheim", "/updates/..%2Fdata%2Fnachbar.json", "/updates/fehlt.exe" })
             Assert.Equal(HttpStatusCode.NotFound, (await Send(HttpMethod.Get, m.Url + bad)).Status);
+
+        // Downloads that are not read on hold their slots: 2 per address and 32 in all. A refused
+        // third download of one address must not free a slot of the total.
+        File.WriteAllBytes(Path.Combine(dir, "gross.bin"), new byte[16 << 20]);
+        var held = new List<HttpResponseMessage>();
+        try
+        {
+            for (int i = 1; i <= 17; i++)
+            {
+                var from = From("127.0.0." + i);
+                for (int n = 0; n < (i == 17 ? 1 : 2); n++)
+                    held.Add(await from.GetAsync(m.Url + "/updates/gross.bin", HttpCompletionOption.ResponseHeadersRead));
+                if (i == 1)
+                    Assert.Equal(HttpStatusCode.TooManyRequests, (await from.GetAsync(m.Url + "/updates/gross.bin")).StatusCode);
+            }
+            Assert.Equal(32, held.Count(r => r.IsSuccessStatusCode));
+            Assert.Equal(HttpStatusCode.TooManyRequests, held[^1].StatusCode);
+        }
+        finally { held.ForEach(r => r.Dispose()); }
     }
+
+    /// <summary>An HTTP client whose connections come from the given loopback address.</summary>
+    private static HttpClient From(string ip) => new(new SocketsHttpHandler
+    {
+        ConnectCallback = async (ctx, ct) =>
+        {
+            var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            s.Bind(new IPEndPoint(IPAddress.Parse(ip), 0));
+            await s.ConnectAsync(ctx.DnsEndPoint, ct);
+            return new NetworkStream(s, true);
+        }
+    });
 }

@@ -323,7 +323,6 @@ internal sealed class GameServer
                 // A correct password clears the failure record for the whole IP.
                 _pwFails.TryRemove(p.Ip, out _);
 
-                if (_players.Count >= _cfg.MaxPlayers) { Disconnect(p, Msg.Reject, "Server ist voll."); return; }
                 if (string.IsNullOrWhiteSpace(name)) name = "Fahrer";
 
                 // Ids skip 0, which Broadcast treats as "exclude nobody", and ushort.MaxValue,
@@ -344,8 +343,14 @@ internal sealed class GameServer
                 // nonzero token identifies the player's UDP packets
                 do p.Token = BitConverter.ToUInt32(RandomNumberGenerator.GetBytes(4));
                 while (p.Token == 0);
-                p.Welcomed = true;
-                _players[p.Id] = p;
+                // The capacity check and the insert share the lock, so two handshakes at once
+                // cannot both take the last slot.
+                lock (_idLock)
+                {
+                    if (_players.Count >= _cfg.MaxPlayers) { Disconnect(p, Msg.Reject, "Server ist voll."); return; }
+                    p.Welcomed = true;
+                    _players[p.Id] = p;
+                }
                 _lastPlayerSeen = DateTime.UtcNow;
 
                 // The snapshot includes the newcomer, so it also gets its own entry. The damage
@@ -709,7 +714,8 @@ internal sealed class GameServer
                 var resp = await http.PostAsJsonAsync(url, hb, JsonCtx.Default.HeartbeatRequest, ct);
                 if (!resp.IsSuccessStatusCode) Log.Warn($"Master-Server antwortet {(int)resp.StatusCode}");
             }
-            catch (Exception ex) when (ex is not OperationCanceledException) { Log.Warn("Master-Server nicht erreichbar: " + ex.Message); }
+            // HttpClient's timeout is an OperationCanceledException too; only ct ends the loop.
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { Log.Warn("Master-Server nicht erreichbar: " + ex.Message); }
             // The delay follows the try block, so a failed heartbeat is retried after 30 seconds
             // and cancellation ends the loop here.
             await Task.Delay(TimeSpan.FromSeconds(30), ct);
@@ -733,7 +739,7 @@ internal sealed class GameServer
                     Console.WriteLine("Befehle: status, list, say <text>, kick <id> [grund], ban <id>, quit");
                     break;
                 case "status":
-                    Log.Info($"\"{_cfg.Name}\" Port {_cfg.Port}, {_players.Count}/{_cfg.MaxPlayers} Spieler, Laufzeit {DateTime.UtcNow - _start:hh\\:mm\\:ss}, UDP weitergeleitet {_udpRelayed}, verworfen (Spam-Schutz) {_dropped}");
+                    Log.Info($"\"{_cfg.Name}\" Port {_cfg.Port}, {_players.Count}/{_cfg.MaxPlayers} Spieler, Laufzeit {DateTime.UtcNow - _start:d\\.hh\\:mm\\:ss}, UDP weitergeleitet {_udpRelayed}, verworfen (Spam-Schutz) {_dropped}");
                     break;
                 case "list":
                     if (_players.IsEmpty) Console.WriteLine("Keine Spieler verbunden.");

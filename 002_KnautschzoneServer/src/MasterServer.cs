@@ -385,8 +385,9 @@ internal static class MasterServer
                 bool big = !rel.EndsWith(".json");
                 if (big)
                 {
+                    // '|', not '||': both counters are always raised, so a refusal lowers both.
                     if (Downloads.AddOrUpdate(ip, 1, (_, v) => v + 1) > 2
-                        || Interlocked.Increment(ref _totalDownloads) > 32)
+                        | Interlocked.Increment(ref _totalDownloads) > 32)
                     {
                         Downloads.AddOrUpdate(ip, 0, (_, v) => Math.Max(0, v - 1));
                         Interlocked.Decrement(ref _totalDownloads);
