@@ -26,6 +26,13 @@ public class LauncherTests : IDisposable
         var again = Store.LoadProfile();
         Assert.Equal((first.Code, first.Secret), (again.Code, again.Secret));
 
+        // A damaged profile gets a new identity, but the old file is kept beside it.
+        var file = Path.Combine(_home, "Knautschzone", "profile.json");
+        var damaged = "{\"code\":\"" + first.Code + "\",\"secret\":\"" + first.Secret[..10];
+        File.WriteAllText(file, damaged);
+        Assert.NotEqual(first.Code, Store.LoadProfile().Code);
+        Assert.Equal(damaged, File.ReadAllText(file + ".bak"));
+
         foreach (var typed in new[] { "KZ-7HMQ2X", "kz7hmq2x", "7hmq2x", " kz- 7hm q2x " })
             Assert.Equal("KZ-7HMQ2X", Store.NormalizeCode(typed));
     }

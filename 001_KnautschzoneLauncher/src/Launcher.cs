@@ -93,7 +93,8 @@ public static class Store
         try
         {
             // A missing file, a read error, invalid JSON or the literal "null" all give a fresh T.
-            // For the profile this means a new code and secret are generated and saved.
+            // For the profile this means a new code and secret are generated and saved; an
+            // existing file is first kept as profile.json.bak.
             if (File.Exists(file))
                 return JsonSerializer.Deserialize<T>(File.ReadAllText(file)) ?? new T();
         }
@@ -132,6 +133,8 @@ public static class Store
             changed = true;
         }
         // Writes only when something was generated, so the first start persists the new identity.
+        // A file that gave no usable code or secret, such as a damaged one, is copied aside first.
+        if (changed && File.Exists(Paths.ProfileFile)) File.Copy(Paths.ProfileFile, Paths.ProfileFile + ".bak", true);
         if (changed) Save(Paths.ProfileFile, p);
         return p;
     }

@@ -299,7 +299,8 @@ public partial class MainWindow : Window
 
         var url = Net.ManifestUrl(_settings);
         var m = await Net.GetManifest(url);
-        if (m == null || !Net.IsNewer(m.Version, Paths.InstalledVersion)) return;
+        // Checked again after the await: another check may have started a download meanwhile.
+        if (m == null || _downloading || _installer != null || !Net.IsNewer(m.Version, Paths.InstalledVersion)) return;
 
         _pending = m;
         UpdateBanner.Visibility = Visibility.Visible;
@@ -386,11 +387,13 @@ public partial class MainWindow : Window
 
         // The master server goes into the game settings only while the game is stopped; the status
         // text says so.
+        string? iniError = null;
         if (!Game.IsRunning())
         {
-            try { GameIni.Set("MasterServerUrl", MasterBox.Text.Trim()); } catch { }
+            try { GameIni.Set("MasterServerUrl", MasterBox.Text.Trim()); } catch (Exception ex) { iniError = ex.Message; }
         }
-        StatusText.Text = Game.IsRunning()
+        StatusText.Text = iniError != null ? "Master-Server nicht gespeichert: " + iniError
+            : Game.IsRunning()
             ? "Gespeichert (Master-Server gilt nach dem Beenden des Spiels)"
             : "Einstellungen gespeichert";
 
