@@ -19,15 +19,15 @@ public class LauncherTests : IDisposable
     [Fact]
     public void Profile_is_made_once_and_codes_are_normalized()
     {
+        var file = Path.Combine(_home, "Knautschzone", "profile.json");
         var first = Store.LoadProfile();
         Assert.Matches("^KZ-[A-Z0-9]{6}$", first.Code);
         Assert.Matches("^[0-9a-f]{64}$", first.Secret);
-        Assert.True(File.Exists(Path.Combine(_home, "Knautschzone", "profile.json")));
+        Assert.True(File.Exists(file));
         var again = Store.LoadProfile();
         Assert.Equal((first.Code, first.Secret), (again.Code, again.Secret));
 
         // A damaged profile gets a new identity, but the old file is kept beside it.
-        var file = Path.Combine(_home, "Knautschzone", "profile.json");
         var damaged = "{\"code\":\"" + first.Code + "\",\"secret\":\"" + first.Secret[..10];
         File.WriteAllText(file, damaged);
         Assert.NotEqual(first.Code, Store.LoadProfile().Code);
