@@ -365,8 +365,8 @@ internal sealed class GameServer
                     w.Str(_cfg.Map);
                     w.Str(_cfg.Motd);
                     // The count is a single byte, so the list is cut at 255 entries.
-                    w.U8((byte)Math.Min(all.Count, 255));
-                    foreach (var o in all.Take(255))
+                    w.U8((byte)Math.Min(all.Count, byte.MaxValue));
+                    foreach (var o in all.Take(byte.MaxValue))
                     {
                         w.U16(o.Id);
                         w.Str(o.Name);
@@ -378,7 +378,6 @@ internal sealed class GameServer
                 // damage state of the others goes to the newcomer
                 foreach (var o in all.Where(o => o.Id != p.Id && (o.DamageRest.Count > 0 || o.DamageBroken.Count > 0)))
                 {
-                    ushort oid = o.Id;
                     KeyValuePair<ushort, float>[] rest;
                     ushort[] broken;
                     // The lock on DamageRest guards DamageBroken too; the Damage and Reset
@@ -390,11 +389,11 @@ internal sealed class GameServer
                     }
                     Enqueue(p, Msg.Damage, w =>
                     {
-                        w.U16(oid);
-                        w.U16((ushort)Math.Min(rest.Length, 65535));
-                        foreach (var (beam, val) in rest.Take(65535)) { w.U16(beam); w.F32(val); }
-                        w.U16((ushort)Math.Min(broken.Length, 65535));
-                        foreach (var b in broken.Take(65535)) w.U16(b);
+                        w.U16(o.Id);
+                        w.U16((ushort)Math.Min(rest.Length, ushort.MaxValue));
+                        foreach (var (beam, val) in rest.Take(ushort.MaxValue)) { w.U16(beam); w.F32(val); }
+                        w.U16((ushort)Math.Min(broken.Length, ushort.MaxValue));
+                        foreach (var b in broken.Take(ushort.MaxValue)) w.U16(b);
                     });
                 }
 
@@ -550,7 +549,7 @@ internal sealed class GameServer
         catch { }
         finally
         {
-            if (p.Closing) { try { p.Tcp.Client.Shutdown(SocketShutdown.Both); } catch { }; try { p.Tcp.Close(); } catch { } }
+            if (p.Closing) { try { p.Tcp.Client.Shutdown(SocketShutdown.Both); } catch { } try { p.Tcp.Close(); } catch { } }
         }
     }
 
@@ -630,7 +629,7 @@ internal sealed class GameServer
                     // Queries shorter than 64 bytes get no reply; the per-IP and global limits
                     // apply to every answered query.
                     if (d.Length < 64 || !_infoRate.Take(Sec.Ip(got.RemoteEndPoint.Address)) || !_infoGlobal.Take()) break;
-                    uint id2 = BitConverter.ToUInt32(d, 2);
+                    uint queryId = BitConverter.ToUInt32(d, 2);
                     var info = new InfoJson
                     {
                         Name = _cfg.Name, Map = _cfg.Map, Motd = _cfg.Motd, Players = _players.Count, MaxPlayers = _cfg.MaxPlayers,
@@ -639,7 +638,7 @@ internal sealed class GameServer
                     var w = new Writer();
                     // The reply (type 17) echoes the 4-byte query id from offset 2 so the client
                     // can match it.
-                    w.U8(75); w.U8(17); w.U32(id2);
+                    w.U8(75); w.U8(17); w.U32(queryId);
                     w.Str(JsonSerializer.Serialize(info, JsonCtx.Default.InfoJson));
                     try { await _udp.SendAsync(w.ToArray(), got.RemoteEndPoint, ct); }
                     catch (SocketException) { }
@@ -693,19 +692,18 @@ internal sealed class GameServer
         // The connect callback resolves and connects over IPv4 only.
         using var http = new HttpClient(new SocketsHttpHandler { ConnectCallback = async (ctx, token) =>
         {
-            // IPv4 only
-            var socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             socket.NoDelay = true;
             try
             {
                 var addrs = await Dns.GetHostAddressesAsync(ctx.DnsEndPoint.Host, AddressFamily.InterNetwork, token);
                 await socket.ConnectAsync(addrs, ctx.DnsEndPoint.Port, token);
-                return new System.Net.Sockets.NetworkStream(socket, ownsSocket: true);
+                return new NetworkStream(socket, ownsSocket: true);
             }
             catch { socket.Dispose(); throw; }
         } })
         { Timeout = TimeSpan.FromSeconds(10) };
-        var url = _cfg.MasterUrl!.TrimEnd('/') + "/api/heartbeat";
+        var url = _cfg.MasterUrl.TrimEnd('/') + "/api/heartbeat";
         while (!ct.IsCancellationRequested)
         {
             try
