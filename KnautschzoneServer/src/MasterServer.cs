@@ -1,8 +1,10 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Knautschzone.Server;
 
@@ -159,7 +161,7 @@ internal static class MasterServer
         }
     }
 
-    static async Task<T?> ReadBody<T>(HttpListenerContext ctx, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> type) where T : class
+    static async Task<T?> ReadBody<T>(HttpListenerContext ctx, JsonTypeInfo<T> type) where T : class
     {
         // Rejects early on the declared length. The read loop still enforces the cap when the
         // length is absent or untrue.
@@ -193,7 +195,7 @@ internal static class MasterServer
         }
         finally
         {
-            cts?.Dispose();
+            cts.Dispose();
         }
     }
 
@@ -440,7 +442,7 @@ internal static class MasterServer
     static async Task SendProbe(MasterEntry e, int port)
     {
         // A fresh random nonce per probe makes replies to older probes stop matching.
-        e.ProbeNonce = BitConverter.ToUInt32(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4));
+        e.ProbeNonce = BitConverter.ToUInt32(RandomNumberGenerator.GetBytes(4));
         e.LastProbe = DateTime.UtcNow;
         var probe = new byte[64];
         // These header bytes and the reply header checked in ProbeLoop must stay in step. The host
