@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -108,7 +109,7 @@ public static class Store
         // Atomar ueber eine .tmp-Datei: kein halb geschriebenes profile.json.
         var tmp = file + ".tmp";
         // UTF-8 without BOM.
-        File.WriteAllText(tmp, JsonSerializer.Serialize(data, Opt), new System.Text.UTF8Encoding(false));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(data, Opt), new UTF8Encoding(false));
         // Overwrites the target in one move, so readers see either the old or the new file.
         File.Move(tmp, file, true);
     }
@@ -120,7 +121,7 @@ public static class Store
         if (p.Code.Length < 6)
         {
             var chars = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
-            var sb = new System.Text.StringBuilder("KZ-");
+            var sb = new StringBuilder("KZ-");
             for (int i = 0; i < 6; i++) sb.Append(chars[RandomNumberGenerator.GetInt32(chars.Length)]);
             p.Code = sb.ToString();
             changed = true;
@@ -163,16 +164,16 @@ public static class GameIni
         {
             if (!File.Exists(Paths.GameIni)) return "";
             bool inSection = false;
-            foreach (var l0 in File.ReadAllLines(Paths.GameIni))
+            foreach (var raw in File.ReadAllLines(Paths.GameIni))
             {
-                var l = l0.Trim();
+                var line = raw.Trim();
                 // Bewusst NUR der KZ-Block: gleichnamige Schluessel in anderen Sektionen zaehlen nicht.
-                if (l.StartsWith('[')) { inSection = l.Equals(Section, StringComparison.OrdinalIgnoreCase); continue; }
+                if (line.StartsWith('[')) { inSection = line.Equals(Section, StringComparison.OrdinalIgnoreCase); continue; }
                 if (!inSection) continue;
                 // The match is case-insensitive and needs "Key=" with nothing before the '='. The
                 // first match in the section wins.
-                if (l.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
-                    return l[(key.Length + 1)..].Trim();
+                if (line.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
+                    return line[(key.Length + 1)..].Trim();
             }
         }
         catch { }
@@ -213,21 +214,21 @@ public static class GameIni
         File.WriteAllText(Paths.GameIni, string.Join("\r\n", lines) + "\r\n", enc);
     }
 
-    static System.Text.Encoding DetectEncoding(string file)
+    static Encoding DetectEncoding(string file)
     {
         try
         {
-            if (!File.Exists(file)) return new System.Text.UTF8Encoding(false);
+            if (!File.Exists(file)) return new UTF8Encoding(false);
             byte[] head = new byte[3];
             using var fs = File.OpenRead(file);
             int n = fs.Read(head, 0, 3);
             // FF FE is the UTF-16 little-endian BOM and EF BB BF is the UTF-8 BOM. The chosen
             // encodings write those BOMs back.
-            if (n >= 2 && head[0] == 0xFF && head[1] == 0xFE) return new System.Text.UnicodeEncoding(false, true);
-            if (n >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF) return new System.Text.UTF8Encoding(true);
+            if (n >= 2 && head[0] == 0xFF && head[1] == 0xFE) return new UnicodeEncoding(false, true);
+            if (n >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF) return new UTF8Encoding(true);
         }
         catch { }
-        return new System.Text.UTF8Encoding(false);
+        return new UTF8Encoding(false);
     }
 }
 
@@ -272,7 +273,7 @@ public sealed class UpdateManifest
     {
         try
         {
-            var msg = System.Text.Encoding.UTF8.GetBytes(
+            var msg = Encoding.UTF8.GetBytes(
                 $"KZUPDATE1\n{Version}\n{Url}\n{Sha256.ToLowerInvariant()}\n{Size}\n{Notes}");
             using var pub = ECDsa.Create(new ECParameters
             {
@@ -342,12 +343,12 @@ public static class Net
     {
         // Splits on '.', '-' and '+', treats non-numeric parts as 0, pads with zeros and keeps the
         // first three. "1.2.10-beta" gives [1,2,10] and "2" gives [2,0,0].
-        int[] P(string v) => v.Split('.', '-', '+').Select(x => int.TryParse(x, out var n) ? n : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
+        int[] Parts(string v) => v.Split('.', '-', '+').Select(x => int.TryParse(x, out var n) ? n : 0).Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
         if (remote.Length == 0) return false;
         // An empty local version, from a missing or unreadable version.txt, makes any non-empty
         // remote version newer.
         if (local.Length == 0) return true;
-        var r = P(remote); var l = P(local);
+        var r = Parts(remote); var l = Parts(local);
         for (int i = 0; i < 3; i++) { if (r[i] != l[i]) return r[i] > l[i]; }
         return false;
     }
@@ -356,7 +357,7 @@ public static class Net
     /// Laedt den Installer in %TEMP% und prueft SHA-256.
     /// progress: 0..1 (unbekannte Laenge -> Manifest-Groesse als Naeherung).
     /// </summary>
-    public static async Task<string> DownloadInstaller(string manifestUrl, UpdateManifest m, IProgress<double> progress, System.Threading.CancellationToken ct)
+    public static async Task<string> DownloadInstaller(string manifestUrl, UpdateManifest m, IProgress<double> progress, CancellationToken ct)
     {
         var url = Uri.TryCreate(m.Url, UriKind.Absolute, out var abs) ? abs : new Uri(new Uri(manifestUrl), m.Url);
         // Relative Namen aus einem Master-Manifest (/api/update) liegen unter /updates/ des Masters.
