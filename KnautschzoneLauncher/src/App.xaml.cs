@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace Knautschzone.Launcher;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     private Mutex? _single;
 

@@ -20,7 +20,7 @@ public sealed class FriendView
     public string Name { get; init; } = "";
     public string Status { get; init; } = "offline";
     public string Server { get; init; } = "";
-    public Brush Dot { get; init; } = System.Windows.Media.Brushes.Gray;
+    public Brush Dot { get; init; } = Brushes.Gray;
     public Visibility JoinVisibility => Server.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 }
 
@@ -40,8 +40,8 @@ public partial class MainWindow : Window
     /// Polling intervals: game state every 2 s, friends 15 s, presence 30 s, updates 3 min. The 3
     /// minutes matches the retry text shown after a failed download.
     /// </summary>
-    readonly DispatcherTimer _fast = new() { Interval = TimeSpan.FromSeconds(2) };
-    readonly DispatcherTimer _presence = new() { Interval = TimeSpan.FromSeconds(30) };
+    readonly DispatcherTimer _gameStateTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+    readonly DispatcherTimer _presenceTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     readonly DispatcherTimer _friendsTimer = new() { Interval = TimeSpan.FromSeconds(15) };
     readonly DispatcherTimer _updateTimer = new() { Interval = TimeSpan.FromMinutes(3) };
 
@@ -80,14 +80,14 @@ public partial class MainWindow : Window
         // Sets the placeholder hints for the empty add boxes. The handler ignores its arguments.
         Hint_Changed(this, null!);
 
-        _fast.Tick += (_, _) => UpdateGameState();
+        _gameStateTimer.Tick += (_, _) => UpdateGameState();
         // Presence is posted only while the game is not running.
-        _presence.Tick += async (_, _) => { if (!Game.IsRunning()) await Net.PostPresence(_profile, NameBox.Text.Trim()); };
+        _presenceTimer.Tick += async (_, _) => { if (!Game.IsRunning()) await Net.PostPresence(_profile, NameBox.Text.Trim()); };
         _friendsTimer.Tick += async (_, _) => await RefreshFriends();
         _updateTimer.Tick += async (_, _) => await CheckUpdate();
 
-        _fast.Start();
-        _presence.Start();
+        _gameStateTimer.Start();
+        _presenceTimer.Start();
         _friendsTimer.Start();
         _updateTimer.Start();
 
