@@ -239,7 +239,7 @@ public sealed class PresenceInfo
     public string? Secret { get; set; }
     [JsonPropertyName("code")] public string Code { get; set; } = "";
     [JsonPropertyName("name")] public string Name { get; set; } = "";
-    [JsonPropertyName("state")] public string State { get; set; } = "";   // online/ingame/menu/launcher/offline
+    [JsonPropertyName("state")] public string State { get; set; } = "";   // launcher/menu/solo/server
     [JsonPropertyName("server")] public string Server { get; set; } = "";
     [JsonPropertyName("serverName")] public string ServerName { get; set; } = "";
     [JsonPropertyName("map")] public string Map { get; set; } = "";
